@@ -62,7 +62,7 @@ internal static class AppSettings
         }
     }
 
-    private static string LoadString(string name, string def)
+    internal static string LoadString(string name, string def)
     {
         try
         {
@@ -74,7 +74,7 @@ internal static class AppSettings
         catch { return def; }
     }
 
-    private static void SaveString(string name, string value)
+    internal static void SaveString(string name, string value)
     {
         try
         {
@@ -86,7 +86,7 @@ internal static class AppSettings
         catch { }
     }
 
-    private static int LoadInt(string name, int def)
+    internal static int LoadInt(string name, int def)
     {
         try
         {
@@ -98,7 +98,7 @@ internal static class AppSettings
         catch { return def; }
     }
 
-    private static void SaveInt(string name, int value)
+    internal static void SaveInt(string name, int value)
     {
         try
         {

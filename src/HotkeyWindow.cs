@@ -20,7 +20,7 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
 
     public event Action<int>? HotkeyPressed;
 
-    public HotkeyWindow() => CreateHandle(new CreateParams());
+    public HotkeyWindow() => CreateHandle(new CreateParams { Caption = "" });
 
     /// <summary>以 ID 註冊熱鍵（會先取消同 ID 的既有註冊）。回傳是否成功。</summary>
     public bool Register(int id, HotkeyDef def)

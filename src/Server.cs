@@ -20,10 +20,10 @@ namespace PeltaFen;
 /// </summary>
 internal static class Server
 {
-    private const string Base = "https://api.example";     // API 與網站同域
+    private static readonly string Base = Environment.GetEnvironmentVariable("PELTAFEN_SERVER") ?? "https://api.example";     // API 與網站同域
     private const string AppKey = "YOUR_APP_KEY";
-    public const string AccountPageUrl = Base + "/account";         // 帳號相關一律走網址,下個版本不用重發 app
-    public const string AccountLinkUrl = Base + "/account?link=";   // + 設備碼 = 已登入自動連結
+    public static readonly string AccountPageUrl = Base + "/account";         // 帳號相關一律走網址,下個版本不用重發 app
+    public static readonly string AccountLinkUrl = Base + "/account?link=";   // + 設備碼 = 已登入自動連結
 
     /// <summary>此機器的設備碼(windows-... 小寫格式)</summary>
     public static string PublicDeviceId => DeviceId;
@@ -102,11 +102,11 @@ internal static class Server
             if (guid == null || string.IsNullOrWhiteSpace(guid)) return null;
             // The GUID is trimmed and lowercased before hashing, so differences in spacing or
             // letter case still give the same ID.
-            byte[] hash = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("peltafen-device:" + guid.Trim().ToLowerInvariant()));
+            byte[] hash = System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("peltafen-device:" + guid.Trim().ToLowerInvariant()));
             // Only the first 16 of the 32 hash bytes are used, giving 32 hex characters. The ID is
             // therefore "windows-" plus 32 characters, 40 in all, the same length as the random
             // fallback with its 32-character "N" GUID.
-            return "windows-" + Convert.ToHexString(hash, 0, 16).ToLowerInvariant();   // 32 hex
+            return "windows-" + BitConverter.ToString(hash, 0, 16).Replace("-", "").ToLowerInvariant();   // 32 hex
         }
         catch { return null; }
     }

@@ -123,7 +123,7 @@ sealed class SettingsForm : Form
         accountStatus.ForeColor = SystemColors.GrayText;
         accountStatus.SetBounds(CtrlX, y + 3, CtrlW, 22);
         accountStatus.AutoSize = false;
-        accountStatus.LinkClicked += (_, _) => OpenInBrowser("https://voicetype.example/account");
+        accountStatus.LinkClicked += (_, _) => OpenInBrowser(Server.AccountPageUrl);
         // The dialog starts in the logged-out wording. RefreshFromServerAsync switches it once the
         // server answers.
         SetAccountLink("未登入（點此開會員中心）");
@@ -385,7 +385,7 @@ sealed class SettingsForm : Form
             loginButton.Enabled = true;
             return;
         }
-        if (!OpenInBrowser("https://voicetype.example/account?link=" + Uri.EscapeDataString(token)))
+        if (!OpenInBrowser(Server.AccountLinkUrl + Uri.EscapeDataString(token)))
         {
             SetAccountPlain("打不開瀏覽器，請改用掃碼登入");
             loginButton.Enabled = true;
@@ -533,7 +533,7 @@ sealed class SettingsForm : Form
             if (key is null) return;
             if (on)
             {
-                string target = Environment.ProcessPath ?? Application.ExecutablePath;
+                string target = Application.ExecutablePath;
                 // The path is quoted so that an install folder containing spaces is not split at
                 // the space when the Run entry executes.
                 key.SetValue("PeltaFen", $"\"{target}\"");

@@ -55,13 +55,13 @@ internal static class TextInjector
         try
         {
             if (!IsClipboardFormatAvailable(CF_UNICODETEXT)) return null;
-            if (!OpenClipboard(nint.Zero)) return null;
+            if (!OpenClipboard(0)) return null;
             try
             {
                 nint h = GetClipboardData(CF_UNICODETEXT);
-                if (h == nint.Zero) return null;
+                if (h == 0) return null;
                 nint p = GlobalLock(h);
-                if (p == nint.Zero) return null;
+                if (p == 0) return null;
                 try { return Marshal.PtrToStringUni(p); }
                 finally { GlobalUnlock(h); }
             }
@@ -75,7 +75,7 @@ internal static class TextInjector
     {
         for (int attempt = 0; attempt < 10; attempt++)
         {
-            if (OpenClipboard(nint.Zero))
+            if (OpenClipboard(0))
             {
                 try
                 {
@@ -85,9 +85,9 @@ internal static class TextInjector
                     // offset 4.
                     int bytes = (text.Length + 1) * 2;
                     nint hMem = GlobalAlloc(GMEM_MOVEABLE, (nuint)bytes);
-                    if (hMem == nint.Zero) return false;
+                    if (hMem == 0) return false;
                     nint p = GlobalLock(hMem);
-                    if (p == nint.Zero) return false;
+                    if (p == 0) return false;
                     try
                     {
                         Marshal.Copy(text.ToCharArray(), 0, p, text.Length);
@@ -96,7 +96,7 @@ internal static class TextInjector
                     finally { GlobalUnlock(hMem); }
                     // Once SetClipboardData succeeds, the system owns hMem, so it is not freed
                     // here.
-                    return SetClipboardData(CF_UNICODETEXT, hMem) != nint.Zero;
+                    return SetClipboardData(CF_UNICODETEXT, hMem) != 0;
                 }
                 finally { CloseClipboard(); }
             }
@@ -110,9 +110,9 @@ internal static class TextInjector
     private static void SendCtrlV()
     {
         // Ctrl goes down first and up last, so the target sees V pressed while Ctrl is held.
-        keybd_event(VK_CONTROL, 0, 0, nuint.Zero);
-        keybd_event(VK_V, 0, 0, nuint.Zero);
-        keybd_event(VK_V, 0, KEYEVENTF_KEYUP, nuint.Zero);
-        keybd_event(VK_CONTROL, 0, KEYEVENTF_KEYUP, nuint.Zero);
+        keybd_event(VK_CONTROL, 0, 0, 0);
+        keybd_event(VK_V, 0, 0, 0);
+        keybd_event(VK_V, 0, KEYEVENTF_KEYUP, 0);
+        keybd_event(VK_CONTROL, 0, KEYEVENTF_KEYUP, 0);
     }
 }

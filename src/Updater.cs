@@ -11,8 +11,8 @@ namespace PeltaFen;
 /// </summary>
 internal static class Updater
 {
-    private const string VersionUrl = "https://voicetype.example/v1/version?platform=windows";
-    private const string SiteUrl = "https://voicetype.example";
+    private static readonly string SiteUrl = Environment.GetEnvironmentVariable("PELTAFEN_SERVER") ?? "https://voicetype.example";
+    private static readonly string VersionUrl = SiteUrl + "/v1/version?platform=windows";
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private static readonly HttpClient download = new() { Timeout = TimeSpan.FromMinutes(10) };
     private static string releaseNotes = "", downloadUrl = "";

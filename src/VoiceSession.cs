@@ -151,7 +151,7 @@ internal static class ForegroundApp
             if (hwnd == IntPtr.Zero) return ("", "");
             GetWindowThreadProcessId(hwnd, out var pid);
             if (pid == 0) return ("", "");
-            if ((int)pid == Environment.ProcessId) return ("", ""); // 是自己
+            if ((int)pid == System.Diagnostics.Process.GetCurrentProcess().Id) return ("", ""); // 是自己
 
             var name = "";
             try { using var p = System.Diagnostics.Process.GetProcessById((int)pid); name = p.ProcessName; }
@@ -165,7 +165,7 @@ internal static class ForegroundApp
                 var sb = new System.Text.StringBuilder(length + 1);
                 if (GetWindowText(hwnd, sb, sb.Capacity) > 0) title = sb.ToString();
             }
-            if (title.Length > MaxTitle) title = title[..MaxTitle];
+            if (title.Length > MaxTitle) title = title.Substring(0, MaxTitle);
             return (name.Trim(), title.Trim());
         }
         catch
