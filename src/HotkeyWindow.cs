@@ -60,6 +60,8 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
     {
         UnregisterHotKey(Handle, IdRecord);
         UnregisterHotKey(Handle, IdMode);
-        DestroyHandle();
+        // Mono's DestroyHandle throws for a NativeWindow that is not a control's: the handle is
+        // then only released, and its X window ends with the process.
+        try { DestroyHandle(); } catch (InvalidCastException) { ReleaseHandle(); }
     }
 }

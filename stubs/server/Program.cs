@@ -2,8 +2,7 @@
 // calls: transcription (a measurement of the WAV instead of speech recognition), device linking,
 // the account site with a sign-in stand-in, shared settings, the version check and the installer
 // download. All state is in memory. Bind it to loopback, e.g. --urls http://127.0.0.1:5080.
-// Options: --quota N, --link-ttl SECONDS, --latest VERSION, --notes TEXT, --installer PATH,
-// --settings JSON (the stand-in account's settings at start).
+// Options: --quota N, --link-ttl SECONDS, --latest VERSION, --notes TEXT, --installer PATH.
 using System.Net;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -25,7 +24,7 @@ const string Name = "示範使用者", Email = "demo@peltafen.example";
 var used = new Dictionary<string, int>();
 var links = new Dictionary<string, (string Device, DateTime Created, bool Approved)>();
 var linked = new HashSet<string>();
-string settings = cfg["settings"] ?? "{}";
+string settings = "{}";
 var gate = new object();
 
 var app = builder.Build();

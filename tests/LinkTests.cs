@@ -1,0 +1,67 @@
+using System.Net.Http;
+using System.Text;
+using Xunit;
+
+namespace PeltaFen.Tests;
+
+public class LinkTests
+{
+    private static string CacheFile => Path.Combine(StandIn.DataDir, "vocabulary.txt");
+
+    [Fact]
+    public async Task SignInSyncVocabularyAndSignOut()
+    {
+        StandIn.NewDevice();
+        string token = await Server.RequestLinkTokenAsync();
+        Assert.NotEqual("", token);
+        Assert.Equal(Server.LinkStatus.Pending, await Server.GetLinkStatusAsync(token));
+        await StandIn.ApproveAsync(token);
+        Assert.Equal(Server.LinkStatus.Approved, await Server.GetLinkStatusAsync(token));
+        Assert.Equal("示範使用者", await Server.FetchAccountLabelAsync());
+
+        Assert.True(await Server.PushVocabularyAsync("PeltaFen\n語音輸入"));
+        File.WriteAllText(CacheFile, "舊的");
+        await Server.FetchVocabularyAsync();
+        Assert.Equal("PeltaFen\n語音輸入", Server.CachedVocabulary);
+
+        Assert.True(await Server.UnlinkAsync());
+        Assert.False(File.Exists(CacheFile));
+        Assert.Equal("", await Server.FetchAccountLabelAsync());
+    }
+
+    [Fact]
+    public async Task UnlinkedDeviceKeepsItsCacheAndCannotPush()
+    {
+        StandIn.NewDevice();
+        File.WriteAllText(CacheFile, "快取");
+        await Server.FetchVocabularyAsync();
+        Assert.False(await Server.PushVocabularyAsync("新的"));
+        Assert.Equal("快取", Server.CachedVocabulary);
+    }
+
+    [Fact]
+    public async Task PushKeepsTheOtherSettingsKeys()
+    {
+        StandIn.NewDevice();
+        await StandIn.ApproveAsync(await Server.RequestLinkTokenAsync());
+        using var put = Server.NewRequest(HttpMethod.Put, "/v1/settings",
+            new { device_id = Server.PublicDeviceId, settings = "{\"theme\":\"dark\",\"vocabulary\":\"a\"}" });
+        (await StandIn.Http.SendAsync(put)).EnsureSuccessStatusCode();
+
+        Assert.True(await Server.PushVocabularyAsync("b"));
+        var (ok, linked, json) = await Server.FetchSettingsRawAsync();
+        Assert.True(ok && linked);
+        Assert.Contains("\"theme\":\"dark\"", json);
+        Assert.Equal("b", Server.ExtractVocabulary(json));
+        await Server.UnlinkAsync();
+    }
+
+    [Fact]
+    public async Task LinkTokenExpiresWhenNobodySignsIn()
+    {
+        StandIn.NewDevice();
+        string token = await Server.RequestLinkTokenAsync();
+        await Task.Delay((StandIn.LinkTtl + 1) * 1000);
+        Assert.Equal(Server.LinkStatus.Expired, await Server.GetLinkStatusAsync(token));
+    }
+}

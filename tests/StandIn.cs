@@ -1,0 +1,82 @@
+using System.Diagnostics;
+using System.Net.Http;
+using Microsoft.Win32;
+using Xunit;
+
+// The tests share one device id file, one registry key and one X display, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PeltaFen.Tests;
+
+/// <summary>
+/// The API stand-in (stubs/server), started for the test run at the address PELTAFEN_SERVER names,
+/// with a small quota and a short link lifetime so that those rules can be reached.
+/// </summary>
+internal static class StandIn
+{
+    public const int Quota = 3, LinkTtl = 3;
+    private static Process? server;
+    private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    public static string Url => Environment.GetEnvironmentVariable("PELTAFEN_SERVER")!;
+    public static readonly HttpClient Http = new();
+    public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeltaFen");
+
+    public static void Start()
+    {
+        if (server is { HasExited: false }) return;
+        var dll = Path.Combine(Root, "stubs/server/bin/Debug/net10.0/PeltaFen.StubServer.dll");
+        server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url} --quota {Quota} --link-ttl {LinkTtl}")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+        server.BeginOutputReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Stop();
+        for (int i = 0; i < 150; i++)
+        {
+            try { Http.GetAsync(Url + "/account").Result.Dispose(); return; }
+            catch { Thread.Sleep(200); }
+        }
+        throw new InvalidOperationException("the API stand-in did not start");
+    }
+
+    public static void Stop()
+    {
+        try { server?.Kill(); server?.WaitForExit(); } catch { }
+    }
+
+    /// <summary>A new device id (Server reads the file on every call): its own quota and link.</summary>
+    public static void NewDevice()
+    {
+        Start();
+        Directory.CreateDirectory(DataDir);
+        File.WriteAllText(Path.Combine(DataDir, "device-id.txt"), "windows-" + Guid.NewGuid().ToString("N"));
+    }
+
+    /// <summary>Links the current device as a phone would: it opens the link address.</summary>
+    public static async Task ApproveAsync(string token) =>
+        (await Http.GetAsync(Server.AccountLinkUrl + token)).EnsureSuccessStatusCode();
+
+    public static void ClearSettings() => Registry.CurrentUser.DeleteSubKeyTree(@"Software\PeltaFen", false);
+
+    /// <summary>A 16 kHz mono 16-bit WAV of a 440 Hz tone (amplitude 0 is silence).</summary>
+    public static byte[] Wav(double seconds, short amplitude)
+    {
+        int n = (int)(16000 * seconds);
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("RIFF".ToCharArray()); w.Write(36 + n * 2); w.Write("WAVEfmt ".ToCharArray());
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
+        w.Write("data".ToCharArray()); w.Write(n * 2);
+        for (int i = 0; i < n; i++) w.Write((short)(amplitude * Math.Sin(2 * Math.PI * 440 * i / 16000)));
+        return ms.ToArray();
+    }
+
+    /// <summary>Runs the calling thread's message loop until the condition holds or 5 s pass.</summary>
+    public static bool PumpUntil(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow.AddSeconds(5);
+        while (!condition() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+        return condition();
+    }
+
+    /// <summary>Presses keys on the X display, as a user would.</summary>
+    public static void Xdo(string keys) => Process.Start("xdotool", "key " + keys)!.WaitForExit();
+}
