@@ -1,14 +1,18 @@
 /*
- * Stand-in for Windows itself (user32, kernel32, winmm) when the program runs under Mono on X11.
- * Built three times into libuser32.so, libkernel32.so and libwinmm.so (-DUSER32, -DKERNEL32,
- * -DWINMM), each exporting only its own functions, found by Mono through LD_LIBRARY_PATH.
+ * Stand-in for Windows itself (user32, kernel32, winmm) for a program run under Mono on X11.
+ * Built into libuser32.so (-DUSER32), libkernel32.so (-DKERNEL32) and libwinmm.so (-DWINMM),
+ * found by Mono through LD_LIBRARY_PATH.
  *   user32:   global hotkeys (X key grabs on the root window, WM_HOTKEY posted to the hwnd),
- *             key state, the foreground window and its title/pid, a one-format clipboard
- *             (CF_UNICODETEXT), and keybd_event, where Ctrl+V "pastes" the clipboard text to
- *             the file named by WIN32_STUB_PASTE (stdout when unset) as UTF-8 plus "\n".
- *   kernel32: GlobalAlloc / GlobalLock / GlobalUnlock.
+ *             key state, the foreground window (X input focus) with its title and pid, a
+ *             clipboard holding one CF_UNICODETEXT block, and keybd_event, where Ctrl+V "pastes"
+ *             the clipboard text as UTF-8 plus "\n" to the file named by WIN32_STUB_PASTE
+ *             (stdout when unset): that file is the focused input box.
+ *   kernel32: GlobalAlloc / GlobalLock / GlobalUnlock. Mono's /etc/mono/config maps kernel32.dll
+ *             to the process itself (__Internal), so libuser32.so exports them too: Mono loads it
+ *             with global symbols and finds them there once any user32 function has been used.
  *   winmm:    waveIn, a microphone that plays the 16-bit PCM WAV named by WIN32_STUB_MIC in
- *             real time, then silence; CALLBACK_EVENT handles are set through Mono's runtime.
+ *             real time, then silence (no file: no microphone); NAudio's CALLBACK_EVENT handle
+ *             is set through Mono's embedding API.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -19,7 +23,7 @@
 typedef int BOOL;
 typedef struct { size_t size; int locks; } GHDR; /* GlobalAlloc block: header, then the bytes */
 
-#if defined KERNEL32 || defined USER32 /* Mono maps kernel32.dll to __Internal: see README */
+#if defined KERNEL32 || defined USER32
 void *GlobalAlloc(unsigned flags, size_t bytes)
 {
     GHDR *h = calloc(1, sizeof(GHDR) + bytes + 2); /* zeroed (GMEM_ZEROINIT or not) */
@@ -97,16 +101,8 @@ static struct hk { int used; long hwnd; int id; int norepeat; int down; KeyCode 
 
 static void post(long hwnd, long msg, long wparam, long lparam)
 {
-    XEvent ev;
-    memset(&ev, 0, sizeof ev);
-    ev.xclient.type = ClientMessage;
-    ev.xclient.window = (Window)hwnd;
-    ev.xclient.message_type = a_post;
-    ev.xclient.format = 32;
-    ev.xclient.data.l[0] = hwnd;
-    ev.xclient.data.l[1] = msg;
-    ev.xclient.data.l[2] = wparam;
-    ev.xclient.data.l[3] = lparam;
+    XEvent ev = { .xclient = { .type = ClientMessage, .window = hwnd, .message_type = a_post,
+                               .format = 32, .data.l = { hwnd, msg, wparam, lparam } } };
     trap_on();
     XSendEvent(dpy, (Window)hwnd, False, 0, &ev);
     trap_off();
@@ -379,54 +375,15 @@ static pthread_mutex_t clock_ = PTHREAD_MUTEX_INITIALIZER;
 static int clip_open;
 static GHDR *clip;
 
-BOOL OpenClipboard(void *owner)
+#define CLIP(expr) pthread_mutex_lock(&clock_); expr; pthread_mutex_unlock(&clock_); return r
+BOOL OpenClipboard(void *owner) { CLIP(BOOL r = !clip_open; clip_open = 1); }
+BOOL CloseClipboard(void) { CLIP(BOOL r = clip_open; clip_open = 0); }
+BOOL EmptyClipboard(void) { CLIP(BOOL r = clip_open; if (r) { free(clip); clip = NULL; }); }
+BOOL IsClipboardFormatAvailable(unsigned fmt) { CLIP(BOOL r = fmt == 13 && clip); }
+void *GetClipboardData(unsigned fmt) { CLIP(void *r = clip_open && fmt == 13 ? clip : NULL); }
+void *SetClipboardData(unsigned fmt, void *h) /* the clipboard owns the block from then on */
 {
-    pthread_mutex_lock(&clock_);
-    BOOL ok = !clip_open;
-    clip_open = 1;
-    pthread_mutex_unlock(&clock_);
-    return ok;
-}
-BOOL CloseClipboard(void)
-{
-    pthread_mutex_lock(&clock_);
-    BOOL ok = clip_open;
-    clip_open = 0;
-    pthread_mutex_unlock(&clock_);
-    return ok;
-}
-BOOL EmptyClipboard(void)
-{
-    pthread_mutex_lock(&clock_);
-    BOOL ok = clip_open;
-    if (ok) { free(clip); clip = NULL; }
-    pthread_mutex_unlock(&clock_);
-    return ok;
-}
-void *SetClipboardData(unsigned fmt, void *h)
-{
-    pthread_mutex_lock(&clock_);
-    void *r = NULL;
-    if (clip_open && fmt == 13 && h) {
-        if (clip != h) free(clip);
-        clip = r = h; /* the clipboard owns the block now */
-    }
-    pthread_mutex_unlock(&clock_);
-    return r;
-}
-void *GetClipboardData(unsigned fmt)
-{
-    pthread_mutex_lock(&clock_);
-    void *r = clip_open && fmt == 13 ? clip : NULL;
-    pthread_mutex_unlock(&clock_);
-    return r;
-}
-BOOL IsClipboardFormatAvailable(unsigned fmt)
-{
-    pthread_mutex_lock(&clock_);
-    BOOL r = fmt == 13 && clip;
-    pthread_mutex_unlock(&clock_);
-    return r;
+    CLIP(void *r = NULL; if (clip_open && fmt == 13 && h) { if (clip != h) free(clip); clip = r = h; });
 }
 
 /* ---- keybd_event: Ctrl+V writes the clipboard text to the "focused input box" ---- */
@@ -441,14 +398,9 @@ static void paste(void)
         uint32_t c = s[i];
         if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
             c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) u[k++] = c;
-        else if (c < 0x800) { u[k++] = 0xC0 | c >> 6; u[k++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) {
-            u[k++] = 0xE0 | c >> 12; u[k++] = 0x80 | ((c >> 6) & 0x3F); u[k++] = 0x80 | (c & 0x3F);
-        } else {
-            u[k++] = 0xF0 | c >> 18; u[k++] = 0x80 | ((c >> 12) & 0x3F);
-            u[k++] = 0x80 | ((c >> 6) & 0x3F); u[k++] = 0x80 | (c & 0x3F);
-        }
+        int nb = c < 0x80 ? 1 : c < 0x800 ? 2 : c < 0x10000 ? 3 : 4; /* to UTF-8 */
+        u[k++] = nb == 1 ? c : (0xF00 >> nb) | c >> 6 * (nb - 1);
+        while (--nb) u[k++] = 0x80 | ((c >> 6 * (nb - 1)) & 0x3F);
     }
     pthread_mutex_unlock(&clock_);
     u[k++] = '\n';
@@ -466,6 +418,7 @@ void keybd_event(unsigned char vk, unsigned char scan, unsigned flags, uintptr_t
     int up = (flags & 2) != 0; /* KEYEVENTF_KEYUP */
     if (vk == 0x56 && !up && (keys[0x11] | keys[0xA2] | keys[0xA3])) paste();
     keys[vk] = !up;
+    if (vk >= 0x10 && vk <= 0x12) keys[0xA0 + 2 * (vk - 0x10)] = !up; /* Ctrl is left Ctrl */
 }
 #endif /* USER32 */
 
@@ -496,22 +449,26 @@ static pthread_mutex_t mlock = PTHREAD_MUTEX_INITIALIZER;
 
 static double now(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return t.tv_sec + t.tv_nsec / 1e9; }
 
-/* Sets a Mono wait handle (the AutoResetEvent NAudio waits on) through the embedding API. */
+/* Sets a Mono wait handle (the AutoResetEvent NAudio waits on) through the embedding API. The
+ * thread is attached only for the call: attached and asleep in C, it would hold up Mono's GC. */
 static void set_event(void *h)
 {
-    static void *(*invoke)(void *, void *, void **, void **);
-    static void *method;
-    if (!method) {
-        void *(*corlib)(void) = dlsym(RTLD_DEFAULT, "mono_get_corlib");
-        void *(*cls)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
-        void *(*meth)(void *, const char *, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
-        invoke = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
-        void *k = corlib && cls && meth && invoke ? cls(corlib(), "System.Threading", "NativeEventCalls") : NULL;
-        if (k) method = meth(k, "SetEvent_internal", 1);
-        if (!method) return;
-    }
+#define MONO(ret, name, ...) ret (*name)(__VA_ARGS__) = dlsym(RTLD_DEFAULT, "mono_" #name)
+    MONO(void *, get_root_domain, void);
+    MONO(void *, thread_attach, void *);
+    MONO(void, thread_detach, void *);
+    MONO(void *, get_corlib, void);
+    MONO(void *, class_from_name, void *, const char *, const char *);
+    MONO(void *, class_get_method_from_name, void *, const char *, int);
+    MONO(void *, runtime_invoke, void *, void *, void **, void **);
+    if (!get_root_domain || !thread_attach || !thread_detach || !get_corlib || !class_from_name ||
+        !class_get_method_from_name || !runtime_invoke || !get_root_domain()) return;
+    void *t = thread_attach(get_root_domain());
+    void *k = class_from_name(get_corlib(), "System.Threading", "NativeEventCalls");
+    void *m = k ? class_get_method_from_name(k, "SetEvent_internal", 1) : NULL;
     void *args[1] = { &h }, *exc = NULL;
-    invoke(method, NULL, args, &exc);
+    if (m) runtime_invoke(m, NULL, args, &exc);
+    thread_detach(t);
 }
 
 /* marks the head buffer done with what the microphone gave since t (whole buffer when full) */
@@ -536,10 +493,6 @@ static void finish_head(DEV *d, double t)
 static void *mic_thread(void *arg)
 {
     DEV *d = arg;
-    void *(*root)(void) = dlsym(RTLD_DEFAULT, "mono_get_root_domain");
-    void *(*attach)(void *) = dlsym(RTLD_DEFAULT, "mono_thread_attach");
-    void (*detach)(void *) = dlsym(RTLD_DEFAULT, "mono_thread_detach");
-    void *mt = root && attach && root() ? attach(root()) : NULL;
     for (;;) {
         pthread_mutex_lock(&mlock);
         if (d->started && d->nq && now() - d->t0 >= (double)d->q[0]->dwBufferLength / d->bps)
@@ -547,12 +500,10 @@ static void *mic_thread(void *arg)
         int sig = d->signal, quit = d->quit;
         d->signal = 0;
         pthread_mutex_unlock(&mlock);
-        if (sig && d->event && mt) set_event(d->event);
-        if (quit) break;
+        if (sig && d->event) set_event(d->event);
+        if (quit) return NULL;
         if (!sig) usleep(5000);
     }
-    if (mt && detach) detach(mt);
-    return NULL;
 }
 
 static DEV *devs[16];
