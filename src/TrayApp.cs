@@ -65,6 +65,9 @@ internal sealed class TrayApp : ApplicationContext
         menu.Items.Add("結束 PeltaFen", null, (_, _) => Exit());
         tray.ContextMenuStrip = menu;
         tray.DoubleClick += (_, _) => Toggle();
+        // The update exits through Application.Exit, not Exit: the icon still goes first, since
+        // Mono's finalizer cannot remove it once the display is gone.
+        Application.ApplicationExit += (_, _) => tray.Visible = false;
 
         hotkey.HotkeyPressed += id =>
         {
