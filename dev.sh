@@ -38,7 +38,7 @@ test)
     # A home of its own keeps the tests' registry values and device id out of the user's.
     home=$(mktemp -d)
     NUGET_PACKAGES=${NUGET_PACKAGES:-$HOME/.nuget/packages} HOME=$home \
-        xvfb-run -a -s "-screen 0 1280x800x24" dotnet test tests --no-build
+        xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test tests --no-build
     ;;
 start)
     shift

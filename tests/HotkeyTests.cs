@@ -4,6 +4,8 @@ namespace PeltaFen.Tests;
 
 public class HotkeyTests
 {
+    public HotkeyTests() => StandIn.PostToThisThread();
+
     [Fact]
     public void SavedHotkeyLoadsAndFiresThroughHotkeyWindow()
     {
@@ -22,6 +24,46 @@ public class HotkeyTests
         Assert.True(window.CanRegister(HotkeyWindow.IdMode, loaded.ModeHotkey));
         StandIn.Xdo("ctrl+shift+r");
         Assert.True(StandIn.PumpUntil(() => pressed == HotkeyWindow.IdRecord));
+    }
+
+    [Fact]
+    public void SettingsDialogAppliesANewRecordKeyButNotTwoEqualKeys()
+    {
+        StandIn.ClearSettings();
+        StandIn.Start();
+        Environment.SetEnvironmentVariable("WIN32_STUB_MIC", null);
+        var app = new TrayApp();
+        int pressed = 0;
+        StandIn.Field<HotkeyWindow>(app, "hotkey").HotkeyPressed += id => pressed = id;
+        SettingsForm Dialog() => Application.OpenForms.OfType<SettingsForm>().Single();
+        TextBox Box(string name) => StandIn.Field<TextBox>(Dialog(), name);
+        bool Recording(string box) => StandIn.Field<TextBox?>(Dialog(), "recording") == Box(box);
+        void Click(string text, int index = 0) => StandIn.Click(Dialog().Controls.OfType<Button>().Where(b => b.Text == text).ElementAt(index));
+        string refusal = "";
+        using var steps = StandIn.Steps(
+            (() => Application.OpenForms.OfType<SettingsForm>().Any(f => f.Visible), () => Click("變更")),
+            (() => Recording("recordBox"), () => StandIn.Xdo("ctrl+shift+r")),
+            (() => Box("recordBox").Text == "Ctrl+Shift+R", () => Click("變更", 1)),
+            (() => Recording("modeBox"), () => StandIn.Xdo("ctrl+shift+r")),
+            (() => Box("modeBox").Text == "Ctrl+Shift+R", () => Click("儲存並套用")),
+            (() => StandIn.Field<Label>(Dialog(), "errorLabel").Text != "", () =>
+            {
+                refusal = StandIn.Field<Label>(Dialog(), "errorLabel").Text + HotkeyConfig.Load().RecordHotkey.Display();
+                StandIn.Xdo("F8");
+            }),
+            // The old F8 fails to start the missing microphone, and that pill covers the dialog's buttons for 4 s.
+            (() => pressed == HotkeyWindow.IdRecord && !StandIn.Field<PillForm>(app, "pill").Visible, () => Click("變更", 1)),
+            (() => Recording("modeBox"), () => StandIn.Xdo("ctrl+shift+m")),
+            (() => Box("modeBox").Text == "Ctrl+Shift+M", () => { pressed = 0; Click("儲存並套用"); }));
+        TrayTests.Item(app, "設定…").PerformClick();
+
+        Assert.Equal("兩個熱鍵不能相同，請改一組。F8", refusal);
+        Assert.Equal("開始/結束語音（Ctrl+Shift+R）", TrayTests.Item(app, "開始/結束").Text);
+        Assert.Equal("Ctrl+Shift+R", HotkeyConfig.Load().RecordHotkey.Display());
+        StandIn.Xdo("ctrl+shift+r");
+        Assert.True(StandIn.PumpUntil(() => pressed == HotkeyWindow.IdRecord));
+        TrayTests.ClickExit(app);
+        StandIn.ClearSettings();
     }
 
     [Fact]

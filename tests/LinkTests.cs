@@ -6,7 +6,22 @@ namespace PeltaFen.Tests;
 
 public class LinkTests
 {
+    public LinkTests() => StandIn.PostToThisThread();
+
     private static string CacheFile => Path.Combine(StandIn.DataDir, "vocabulary.txt");
+
+    [Fact]
+    public void QrSignInShowsTheCodeAndReachesTheSignedInText()
+    {
+        StandIn.NewDevice();
+        using var form = new LinkForm();
+        form.Show();
+        var status = StandIn.Field<Label>(form, "status");
+        Assert.True(StandIn.PumpUntil(() => StandIn.Field<PictureBox>(form, "qrBox").Image != null));
+        Assert.Equal("用手機相機掃描，在手機上完成登入", status.Text);
+        Task.Run(() => StandIn.ApproveAsync(StandIn.Field<string>(form, "token"))).Wait();
+        Assert.True(StandIn.PumpUntil(() => status.Text == "這台電腦已登入帳號，可以關閉此視窗"));
+    }
 
     [Fact]
     public async Task SignInSyncVocabularyAndSignOut()

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -19,6 +20,7 @@ internal static class StandIn
     private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     public static string Url => Environment.GetEnvironmentVariable("PELTAFEN_SERVER")!;
     public static readonly HttpClient Http = new();
+    public static readonly string PasteFile = Path.Combine(Path.GetTempPath(), "peltafen-paste-" + Guid.NewGuid().ToString("N"));
     public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeltaFen");
 
     public static void Start()
@@ -69,14 +71,72 @@ internal static class StandIn
         return ms.ToArray();
     }
 
-    /// <summary>Runs the calling thread's message loop until the condition holds or 5 s pass.</summary>
-    public static bool PumpUntil(Func<bool> condition)
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts every continuation to a control of the thread that
+    /// first made one, and xunit runs the tests on changing threads: each test class points it at its own.
+    /// </summary>
+    public static void PostToThisThread()
     {
-        var end = DateTime.UtcNow.AddSeconds(5);
+        var context = SynchronizationContext.Current;
+        var control = new Control();
+        control.CreateControl();
+        SynchronizationContext.SetSynchronizationContext(context);
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!
+            .SetValue(null, control);
+    }
+
+    /// <summary>Points the stand-in microphone at the WAV and empties the stand-in's paste record.</summary>
+    public static void Microphone(byte[] wav)
+    {
+        string mic = Path.GetTempFileName();
+        File.WriteAllBytes(mic, wav);
+        Environment.SetEnvironmentVariable("WIN32_STUB_MIC", mic);
+        Environment.SetEnvironmentVariable("WIN32_STUB_PASTE", PasteFile);
+        File.Delete(PasteFile);
+    }
+
+    public static string Pasted => File.Exists(PasteFile) ? File.ReadAllText(PasteFile) : "";
+
+    public static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    /// <summary>Runs the calling thread's message loop until the condition holds or the time (5 s) passes.</summary>
+    public static bool PumpUntil(Func<bool> condition, double seconds = 5)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
         return condition();
     }
 
+    /// <summary>
+    /// Runs each step once its condition holds, from a timer, so that the steps also run inside a modal
+    /// dialog's message loop, the only loop that hands keys to ProcessCmdKey; after 20 s the dialog closes.
+    /// </summary>
+    public static System.Windows.Forms.Timer Steps(params (Func<bool> ready, Action act)[] steps)
+    {
+        int next = 0;
+        var end = DateTime.UtcNow.AddSeconds(20);
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (next < steps.Length && steps[next].ready()) steps[next++].act();
+            else if (DateTime.UtcNow > end) foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.Close();
+        };
+        timer.Start();
+        return timer;
+    }
+
     /// <summary>Presses keys on the X display, as a user would.</summary>
-    public static void Xdo(string keys) => Process.Start("xdotool", "key " + keys)!.WaitForExit();
+    public static void Xdo(string keys, string command = "key") => Process.Start("xdotool", command + " " + keys)!.WaitForExit();
+
+    /// <summary>Clicks the middle of the control with the mouse, as a user would.</summary>
+    public static void Click(Control control)
+    {
+        var p = control.PointToScreen(new Point(control.Width / 2, control.Height / 2));
+        Xdo($"{p.X} {p.Y} click 1", "mousemove");
+    }
+
+    /// <summary>Clicks the button as a user would once it shows (a MessageBox may not have the keyboard focus).</summary>
+    public static void ClickWhenShown(string button) => Process.Start("timeout",
+        $"10 xdotool search --sync --onlyvisible --name ^{button}$ mousemove --window %1 10 10 click 1");
 }

@@ -4,6 +4,8 @@ namespace PeltaFen.Tests;
 
 public class UpdaterTests
 {
+    public UpdaterTests() => StandIn.PostToThisThread();
+
     [Fact]
     public async Task CheckFindsTheStandInsVersion()
     {
@@ -12,6 +14,19 @@ public class UpdaterTests
         Assert.Equal("v0.9.4", Updater.AvailableVersion);
         Assert.Equal(UpdateCheck.UpToDate, await Updater.CheckAsync("v0.9.4"));
         Assert.Null(Updater.AvailableVersion);
+    }
+
+    [Fact]
+    public void OkDownloadsTheInstallerAndStartsItSilently()
+    {
+        StandIn.Start();
+        string log = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("PELTAFEN_INSTALLER_LOG", log);
+        Assert.Equal(UpdateCheck.Available, Task.Run(() => Updater.CheckAsync("v0.9.3")).Result);
+        StandIn.ClickWhenShown("OK");
+        var update = Updater.PromptAndUpdateAsync();
+        Assert.True(StandIn.PumpUntil(() => update.IsCompleted && File.ReadAllText(log) != "", 15));
+        Assert.Equal("/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /RELAUNCH\n", File.ReadAllText(log).Replace("\r", ""));
     }
 
     [Fact]

@@ -5,22 +5,19 @@ namespace PeltaFen.Tests;
 
 public class VoiceTests
 {
-    private static readonly string PasteFile = Path.Combine(Path.GetTempPath(), "peltafen-paste-" + Guid.NewGuid().ToString("N"));
+    public VoiceTests() => StandIn.PostToThisThread();
+
     private static readonly byte[] Speech = StandIn.Wav(3, 8000);
 
     /// <summary>Records about 1.5 s from a stand-in microphone playing the WAV and returns what was pasted.</summary>
     private static async Task<string> DictateAsync(VoiceSession voice, byte[] wav)
     {
-        string mic = Path.GetTempFileName();
-        File.WriteAllBytes(mic, wav);
-        Environment.SetEnvironmentVariable("WIN32_STUB_MIC", mic);
-        Environment.SetEnvironmentVariable("WIN32_STUB_PASTE", PasteFile);
-        File.Delete(PasteFile);
+        StandIn.Microphone(wav);
         await voice.ToggleAsync();
         Assert.True(voice.IsRecording);
         await Task.Delay(1500);
         await voice.ToggleAsync();
-        return File.Exists(PasteFile) ? File.ReadAllText(PasteFile) : "";
+        return StandIn.Pasted;
     }
 
     [Fact]
@@ -111,17 +108,17 @@ public class VoiceTests
     [Fact]
     public void PasteUsesCrLfAndCanPutTheOldClipboardBack()
     {
-        Environment.SetEnvironmentVariable("WIN32_STUB_PASTE", PasteFile);
-        File.Delete(PasteFile);
+        Environment.SetEnvironmentVariable("WIN32_STUB_PASTE", StandIn.PasteFile);
+        File.Delete(StandIn.PasteFile);
         AppSettings.RestoreClipboard = false;
         TextInjector.Paste("舊的");
         TextInjector.Paste("a\r\nb\rc\nd");
-        Assert.Equal("舊的\na\r\nb\r\nc\r\nd\n", File.ReadAllText(PasteFile));
+        Assert.Equal("舊的\na\r\nb\r\nc\r\nd\n", File.ReadAllText(StandIn.PasteFile));
         Assert.Equal("a\r\nb\r\nc\r\nd", ClipboardText());
 
         AppSettings.RestoreClipboard = true;
         TextInjector.Paste("新的");
-        Assert.EndsWith("新的\n", File.ReadAllText(PasteFile));
+        Assert.EndsWith("新的\n", File.ReadAllText(StandIn.PasteFile));
         Thread.Sleep(1000);
         Assert.Equal("a\r\nb\r\nc\r\nd", ClipboardText());
         StandIn.ClearSettings();
