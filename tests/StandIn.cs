@@ -74,9 +74,12 @@ internal static class StandIn
     /// <summary>
     /// Mono's WindowsFormsSynchronizationContext posts every continuation to a control of the thread that
     /// first made one, and xunit runs the tests on changing threads: each test class points it at its own.
+    /// Mono also posts Application.Exit's quit to the first thread's queue, where it would close the next
+    /// modal dialog shown there at once, so the queue is emptied first.
     /// </summary>
     public static void PostToThisThread()
     {
+        Application.DoEvents();
         var context = SynchronizationContext.Current;
         var control = new Control();
         control.CreateControl();
