@@ -243,6 +243,8 @@ sealed class SettingsForm : Form
         // Stopping the timer on close keeps Tick from polling for a form that is gone.
         FormClosed += (_, _) => linkPoll.Stop();
 
+        // Until the server answers, the vocabulary is locked like the logged-out wording says.
+        ApplyLoggedOutUi();
         // Fire-and-forget: the constructor cannot await, and the method itself checks IsDisposed
         // before updating controls.
         _ = RefreshFromServerAsync();

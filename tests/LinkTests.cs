@@ -45,6 +45,20 @@ public class LinkTests
     }
 
     [Fact]
+    public void SettingsVocabularyStaysLockedUntilTheServerSaysSignedIn()
+    {
+        StandIn.NewDevice();
+        Task.Run(async () => await StandIn.ApproveAsync(await Server.RequestLinkTokenAsync())).Wait();
+        using var hotkey = new HotkeyWindow();
+        using var form = new SettingsForm(HotkeyConfig.Load(), hotkey, _ => { });
+        var box = StandIn.Field<TextBox>(form, "vocabBox");
+        // The settings fetch is still running, and the dialog shows 未登入.
+        Assert.True(box.ReadOnly);
+        Assert.True(StandIn.PumpUntil(() => !box.ReadOnly));
+        Task.Run(Server.UnlinkAsync).Wait();
+    }
+
+    [Fact]
     public async Task UnlinkedDeviceKeepsItsCacheAndCannotPush()
     {
         StandIn.NewDevice();
