@@ -644,13 +644,13 @@ sealed class SettingsForm : Form
         }
 
         // 有改動才需要先確認新熱鍵沒被占用（沒改就還是現在的熱鍵，本來就註冊得起來）
-        if (!recordDef.SameAs(config.RecordHotkey) && !hotkey.CanRegister(1, recordDef))
+        if (!recordDef.SameAs(config.RecordHotkey) && !hotkey.CanRegister(HotkeyWindow.IdRecord, recordDef))
         {
             errorLabel.Text = "「" + recordDef.Display() + "」已被其他程式使用，請換一組。";
             recordBox.BackColor = Color.FromArgb(255, 232, 230);
             return;
         }
-        if (!modeDef.SameAs(config.ModeHotkey) && !hotkey.CanRegister(2, modeDef))
+        if (!modeDef.SameAs(config.ModeHotkey) && !hotkey.CanRegister(HotkeyWindow.IdMode, modeDef))
         {
             errorLabel.Text = "「" + modeDef.Display() + "」已被其他程式使用，請換一組。";
             modeBox.BackColor = Color.FromArgb(255, 232, 230);
@@ -662,8 +662,8 @@ sealed class SettingsForm : Form
         config.ModeHotkey = modeDef;
         // Registration happens only after both availability checks have passed, so a rejected save
         // leaves the current hotkeys untouched.
-        hotkey.Register(1, recordDef);
-        hotkey.Register(2, modeDef);
+        hotkey.Register(HotkeyWindow.IdRecord, recordDef);
+        hotkey.Register(HotkeyWindow.IdMode, modeDef);
         config.Save();
 
         // AI 校正選項存進本機（沒帳號也有效）
@@ -672,9 +672,9 @@ sealed class SettingsForm : Form
         AppSettings.RestoreClipboard = restoreCheck.Checked;
         AppSettings.TriggerMode = triggerCombo.SelectedIndex;
 
-        var checkedLangs = new System.Collections.Generic.List<string>();
+        var checkedLangs = new List<string>();
         for (int i = 0; i < langList.Items.Count; i++)
-            if (langList.GetItemChecked(i)) checkedLangs.Add(VoiceLanguages.All[i].Item1);
+            if (langList.GetItemChecked(i)) checkedLangs.Add(VoiceLanguages.All[i].Code);
         // When nothing is checked, the stored list falls back to "en,ja,ko" rather than an empty
         // string.
         AppSettings.TranslateLangs = checkedLangs.Count > 0 ? string.Join(",", checkedLangs) : "en,ja,ko";
