@@ -14,8 +14,8 @@ internal sealed class VoiceSession
     public string Mode { get; set; } = "correct";
     public bool Correction { get; set; } = true;
 
-    private NAudio.Wave.WaveInEvent? mic;
-    private NAudio.Wave.WaveFileWriter? writer;
+    private WaveInEvent? mic;
+    private WaveFileWriter? writer;
     private MemoryStream? buffer;
     private bool recording;
 
@@ -50,12 +50,12 @@ internal sealed class VoiceSession
         (frontApp, frontTitle) = ForegroundApp.Capture();
         try
         {
-            mic = new NAudio.Wave.WaveInEvent
+            mic = new WaveInEvent
             {
-                WaveFormat = new NAudio.Wave.WaveFormat(rate: 16000, bits: 16, channels: 1)
+                WaveFormat = new WaveFormat(rate: 16000, bits: 16, channels: 1)
             };
             buffer = new MemoryStream();
-            writer = new NAudio.Wave.WaveFileWriter(buffer, mic.WaveFormat);
+            writer = new WaveFileWriter(buffer, mic.WaveFormat);
             mic.DataAvailable += (_, e) =>
             {
                 try { writer?.Write(e.Buffer, 0, e.BytesRecorded); }
@@ -103,21 +103,21 @@ internal sealed class VoiceSession
 
         // 壓縮失敗就直接送 WAV。
         var compressed = await Task.Run(() => AudioCompressor.TryToAac(wav));
-        var (text, translation, selection) = await Server.TranscribeAsync(
+        var (text, raw, message) = await Server.TranscribeAsync(
             compressed ?? wav,
             compressed != null ? "audio.m4a" : "audio.wav",
             compressed != null ? "audio/mp4" : "audio/wav",
             Mode, Mode == "correct" ? "" : ModeLabel(Mode), Smart, frontApp, frontTitle);
-        var output = (!Correction && Mode == "correct" && !string.IsNullOrEmpty(translation)) ? translation! : text;
+        var output = (!Correction && Mode == "correct" && !string.IsNullOrEmpty(raw)) ? raw : text;
         if (!string.IsNullOrEmpty(output))
         {
             TextInjector.Paste(output);
         }
         else
         {
-            PillText?.Invoke(string.IsNullOrEmpty(selection) ? "沒聽清楚，請再說一次" : selection);
+            PillText?.Invoke(string.IsNullOrEmpty(message) ? "沒聽清楚，請再說一次" : message);
         }
-        Task.Delay(string.IsNullOrEmpty(output) ? (string.IsNullOrEmpty(selection) ? 1500 : 4000) : 0)
+        Task.Delay(string.IsNullOrEmpty(output) ? (string.IsNullOrEmpty(message) ? 1500 : 4000) : 0)
             .ContinueWith(_ => PillHide?.Invoke());
         StateChanged?.Invoke("PeltaFen 語音輸入（F8 開始）");
     }
