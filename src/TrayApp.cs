@@ -44,11 +44,10 @@ internal sealed class TrayApp : ApplicationContext
         toggleItem.Click += (_, _) => Toggle();
         menu.Items.Add(toggleItem);
 
-        var optimize = new ToolStripMenuItem($"語音模式（{hotkeys.ModeHotkey.Display()} 循環）");
-        modeMenuItem = optimize;
+        modeMenuItem = new ToolStripMenuItem($"語音模式（{hotkeys.ModeHotkey.Display()} 循環）");
         RebuildModeMenu();
-        optimize.DropDownOpening += (_, _) => RebuildModeMenu();
-        menu.Items.Add(optimize);
+        modeMenuItem.DropDownOpening += (_, _) => RebuildModeMenu();
+        menu.Items.Add(modeMenuItem);
 
         voice.Smart = AppSettings.Smart;
         voice.Correction = AppSettings.Correction;
