@@ -47,7 +47,7 @@ internal static class TextInjector
         // The 600 ms delay gives the target window time to read the clipboard before it is
         // overwritten. The restore runs on a pool thread, and its result is ignored.
         if (previous != null)   // 還原:貼上動作完成後換回原剪貼簿
-            System.Threading.Tasks.Task.Delay(600).ContinueWith(_ => SetClipboardUnicode(previous));
+            Task.Delay(600).ContinueWith(_ => SetClipboardUnicode(previous));
     }
 
     private static string? GetClipboardText()
@@ -102,7 +102,7 @@ internal static class TextInjector
             }
             // Another process may be holding the clipboard open. Ten tries 30 ms apart wait about
             // 300 ms before giving up.
-            System.Threading.Thread.Sleep(30);
+            Thread.Sleep(30);
         }
         return false;
     }
